@@ -139,6 +139,7 @@ namespace FennoRex
                 throw new ArgumentException(E.Message);
             }
             scn.DataEvent += new DataEventHandler(co_OnDataEvent);
+            scn.ErrorEvent += new DeviceErrorEventHandler(co_OnErrorEvent);
 
             try
             {

@@ -16,6 +16,7 @@ namespace Microsoft.PointOfService
     public class DirectIOEventArgs : EventArgs { }
     public class DeviceErrorEventArgs : EventArgs { }
     public delegate void DataEventHandler(object sender, DataEventArgs e);
+    public delegate void DeviceErrorEventHandler(object sender, DeviceErrorEventArgs e);
 
     public class DeviceInfo
     {
@@ -54,6 +55,7 @@ namespace Microsoft.PointOfService
         private Timer poll;
 
         public event DataEventHandler DataEvent;
+        public event DeviceErrorEventHandler ErrorEvent;
         public bool DeviceEnabled, DataEventEnabled, DecodeData, AutoDisable;
         public byte[] ScanDataLabel;
 
@@ -98,7 +100,18 @@ namespace Microsoft.PointOfService
             {
                 if (read < 0)
                     return;
-                byte[] all = File.ReadAllBytes(labelFile);
+                byte[] all;
+                try
+                {
+                    all = File.ReadAllBytes(labelFile);
+                }
+                catch (IOException) // the device is lost
+                {
+                    read = -1;
+                    if (DeviceEnabled)
+                        ErrorEvent?.Invoke(this, new DeviceErrorEventArgs());
+                    return;
+                }
                 for (int i = (int)read, nl; (nl = Array.IndexOf(all, (byte)'\n', i)) >= 0; read = i = nl + 1)
                     if (DeviceEnabled)
                         labels.Enqueue(all.Skip(i).Take(nl - i).ToArray());
