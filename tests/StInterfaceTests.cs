@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace FennoRex.Tests
@@ -95,6 +96,18 @@ namespace FennoRex.Tests
             Assert.Empty(Scan("a", "lost"));
             Claim(1, "S1");
             Assert.Equal(new[] { "1:kept" }, Scan("a", "kept"));
+        }
+
+        [Fact]
+        public void ShowMessageOpensAMessageBox()
+        {
+            Thread shown = new Thread(StInterface.showMessage);
+            shown.Start();
+            for (int i = 0; i < 100 && Application.OpenForms.Count == 0; i++)
+                Thread.Sleep(50);
+            Form box = Application.OpenForms[0];
+            box.Invoke(new Action(box.Close));
+            Assert.True(shown.Join(5000));
         }
     }
 }
