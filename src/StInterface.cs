@@ -94,7 +94,8 @@ namespace FennoRex
                 catch
                 {
                     // The slot is cleared even if Release or Close throws, so a failed close still
-                    // frees it.
+                    // frees it; Close is still tried when Release throws.
+                    try { scn.Close(); } catch { }
                     posScanners[scannerNO] = null;
                 }
             }
@@ -158,7 +159,8 @@ namespace FennoRex
                 throw new ArgumentException(E.Message);
             }
             // The scanner is stored only after every setup step succeeds; scannerNO must be 0 to
-            // 2, and an existing entry is overwritten without being released.
+            // 2, and an existing entry is released and closed first.
+            scannerReleaseAndClose(scannerNO);
             posScanners[scannerNO] = scn;
         }
 
